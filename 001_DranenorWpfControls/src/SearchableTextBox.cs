@@ -120,9 +120,9 @@ namespace Dranenor.Wpf.Controls
             formattedText.MaxTextWidth = ViewportWidth;
             // Height includes VerticalOffset because the text is laid out from its top while the
             // drawing origin is shifted up by that offset; text scrolled above view still needs
-            // room or lines below would be cut. Clamped to 0 because a negative MaxTextHeight is
-            // rejected.
-            formattedText.MaxTextHeight = Math.Max(ActualHeight + VerticalOffset, 0);
+            // room or lines below would be cut. Clamped above 0 because MaxTextHeight rejects 0 and
+            // negative values; at zero height no line fits and nothing is painted.
+            formattedText.MaxTextHeight = Math.Max(ActualHeight + VerticalOffset, double.Epsilon);
             // Geometry for scrolled-off lines lies outside the control and would otherwise be
             // painted over neighbouring elements.
             drawingContext.PushClip(new RectangleGeometry(new Rect(0, 0, ActualWidth, ActualHeight)));
