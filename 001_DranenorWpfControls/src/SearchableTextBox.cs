@@ -109,7 +109,7 @@ namespace Dranenor.Wpf.Controls
             var formattedText = new FormattedText(Text,
                 CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight,
-                new Typeface(FontFamily.Source),
+                new Typeface(FontFamily, FontStyle, FontWeight, FontStretch),
                 FontSize,
                 Foreground);
 
