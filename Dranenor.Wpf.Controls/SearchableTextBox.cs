@@ -164,12 +164,12 @@ namespace Dranenor.Wpf.Controls
             // Reaches into the template: first child of the first child is expected to be the
             // ScrollViewer. Before the template is applied, GetChild throws, so this is only
             // called after Text is non-empty in OnRender.
-            var border = VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(this, 0), 0) as ScrollViewer;
-            if (border != null)
+            var scrollViewer = VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(this, 0), 0) as ScrollViewer;
+            if (scrollViewer != null)
             {
                 // Scrolling moves the text without raising TextChanged, so the highlights must be
                 // redrawn here to follow it.
-                WeakEventManager<ScrollViewer, ScrollChangedEventArgs>.AddHandler(border, "ScrollChanged",
+                WeakEventManager<ScrollViewer, ScrollChangedEventArgs>.AddHandler(scrollViewer, "ScrollChanged",
                     ScrollChanged);
             }
             // Set even when no ScrollViewer was found, so the lookup is tried once only and
