@@ -34,7 +34,7 @@ namespace Dranenor.Wpf.Controls
                 typeof (bool), typeof (SearchableTextBox),
                 new UIPropertyMetadata(true, UpdateControlCallBack));
 
-        private bool _mScrollingEventEnabled;
+        private bool _scrollingEventEnabled;
 
         #region Constructors
 
@@ -159,7 +159,7 @@ namespace Dranenor.Wpf.Controls
 
         private void EnsureScrolling()
         {
-            if (_mScrollingEventEnabled)
+            if (_scrollingEventEnabled)
                 return;
             // Reaches into the template: first child of the first child is expected to be the
             // ScrollViewer. Before the template is applied, GetChild throws, so this is only
@@ -174,7 +174,7 @@ namespace Dranenor.Wpf.Controls
             }
             // Set even when no ScrollViewer was found, so the lookup is tried once only and
             // scrolling then never triggers a redraw.
-            _mScrollingEventEnabled = true;
+            _scrollingEventEnabled = true;
         }
 
         private void ScrollChanged(object sender, ScrollChangedEventArgs e)
