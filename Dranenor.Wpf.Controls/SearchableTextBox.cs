@@ -88,8 +88,7 @@ namespace Dranenor.Wpf.Controls
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
         private static void UpdateControlCallBack(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var stc = (SearchableTextBox) d;
-            stc.InvalidateVisual();
+            ((SearchableTextBox) d).InvalidateVisual();
         }
 
         #endregion
